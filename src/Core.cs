@@ -239,10 +239,10 @@ namespace RalleFen
         public static bool IsInside(string path, string folder)
         {
             if (string.IsNullOrEmpty(folder)) return false;
-            // The trailing backslash keeps "C:\Photos2" from counting as inside "C:\Photos"; case
-            // is ignored as Windows paths are.
-            string p = Path.GetFullPath(path).TrimEnd('\\', '/') + "\\";
-            string f = Path.GetFullPath(folder).TrimEnd('\\', '/') + "\\";
+            // The trailing separator (a backslash on Windows, '/' under Mono) keeps "C:\Photos2" from
+            // counting as inside "C:\Photos"; case is ignored as Windows paths are.
+            string p = Path.GetFullPath(path).TrimEnd('\\', '/') + Path.DirectorySeparatorChar;
+            string f = Path.GetFullPath(folder).TrimEnd('\\', '/') + Path.DirectorySeparatorChar;
             return p.StartsWith(f, StringComparison.OrdinalIgnoreCase);
         }
 

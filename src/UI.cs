@@ -63,5 +63,40 @@ namespace RalleFen
             b.Click += click;
             return b;
         }
+
+        // The look of a dialog, with ok and a Cancel button at its bottom right (Enter is OK, Esc
+        // is Cancel)
+        public static void Dialog(Form f, Button ok)
+        {
+            f.FormBorderStyle = FormBorderStyle.FixedDialog; f.MaximizeBox = false; f.MinimizeBox = false;
+            f.ShowInTaskbar = false; f.StartPosition = FormStartPosition.CenterParent;
+            f.BackColor = Light; f.Font = new Font("Segoe UI", 9.5f);
+            var cancel = Btn("Cancel", Color.Gray, null, 100);
+            cancel.Location = new Point(f.ClientSize.Width - 112, f.ClientSize.Height - 46);
+            ok.Location = new Point(cancel.Left - ok.Width - 12, cancel.Top);
+            ok.DialogResult = DialogResult.OK; cancel.DialogResult = DialogResult.Cancel;
+            f.Controls.Add(ok); f.Controls.Add(cancel);
+            f.AcceptButton = ok; f.CancelButton = cancel;
+        }
+    }
+
+    // ------------------------------------------------------------------
+    // A small box that asks for one line of text
+    internal static class Ask
+    {
+        /// <summary>
+        /// Returns the text on OK, and null on Cancel or when the box is closed.
+        /// </summary>
+        public static string Text(IWin32Window owner, string title, string prompt, string value)
+        {
+            using (var f = new Form { Text = title, ClientSize = new Size(460, 150) })
+            {
+                var box = new TextBox { Text = value, Location = new Point(14, 62), Width = 432 };
+                f.Controls.Add(new Label { Text = prompt, AutoSize = true, Location = new Point(12, 12) });
+                f.Controls.Add(box);
+                Theme.Dialog(f, Theme.Btn("OK", Theme.Green, null, 100));
+                return f.ShowDialog(owner) == DialogResult.OK ? box.Text : null;
+            }
+        }
     }
 }

@@ -250,12 +250,13 @@ namespace RalleFen
                 BeginInvoke(new Action(() =>
                 {
                     groups = res ?? new List<DupGroup>();
-                    SetBusy(false, (scanner.Cancel ? "Stopped. " : "Done. ")
+                    SetBusy(false, (res == null ? "Check stopped. " : scanner.Cancel ? "Stopped. " : "Done. ")
                         + scanner.FilesSeen.ToString("N0") + " files checked in " + sw.Elapsed.ToString(@"hh\:mm\:ss"));
                     ApplyFilter();
                     // Selecting the first row raises SelectedIndexChanged, which fills the member
                     // pane.
                     if (view.Count > 0) { sets.SelectedIndices.Clear(); sets.SelectedIndices.Add(0); }
+                    else if (res == null) MessageBox.Show("The check stopped with a problem, so its result is not complete. See Problems.", AppName);
                     else if (!scanner.Cancel) MessageBox.Show("No duplicates found in the chosen kinds of files.", AppName);
                 }));
             }) { IsBackground = true }.Start();

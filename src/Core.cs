@@ -110,7 +110,7 @@ namespace RalleFen
             // Only files that share a size can be the same, so every file with a unique size is
             // dropped before any reading.
             var bySize = (from f in all group f by f.Size into g where g.Count() > 1 select g).ToList();
-            long phase2Total = bySize.Sum(g => (long)g.Count());
+            long compareTotal = bySize.Sum(g => (long)g.Count());
             long done = 0;
             var result = new List<DupGroup>();
 
@@ -123,7 +123,7 @@ namespace RalleFen
                 foreach (var f in files)
                 {
                     done++;
-                    if (done % 50 == 0) Progress("Comparing files", done, phase2Total);
+                    if (done % 50 == 0) Progress("Comparing files", done, compareTotal);
                     string h = Hash(f, quick: true);
                     // A file that could not be read (null) is left out of the comparison and
                     // appears in Errors.
@@ -168,7 +168,7 @@ namespace RalleFen
             // by kind, then biggest amounts of wasted space first
             result = result.OrderBy(g => Array.IndexOf(Kinds.Order, g.Kind)).ThenByDescending(g => g.Wasted).ToList();
             for (int i = 0; i < result.Count; i++) result[i].No = i + 1;
-            Progress("Done", phase2Total, phase2Total);
+            Progress("Done", compareTotal, compareTotal);
             return result;
         }
 
